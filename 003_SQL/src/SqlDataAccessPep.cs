@@ -101,5 +101,10 @@ namespace SQL
                 return result;
             }
         }
+
+        public int CreateRoom(int serverId, string roomName, string roomAlternateId, string guestName, string guestNameDescription, string guestLanguage, string guestLanguageDescription, DateTime departureDateTimeUtc, string departureDateDescription, string roomOccupancyDescription, string floorName, int occupancyCount, int guestVipStatus, string guestVipStatusDescription)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -43,6 +43,7 @@ namespace BRARETIA.FiasProtocol
         public bool DatabaseSwapFlag;
 
         public bool IsInforExtension;
+        public bool IsOptimaExtension;
 
         /// <summary>
         /// Built once per Fias instance, so the LD and LA timestamps are from construction time,

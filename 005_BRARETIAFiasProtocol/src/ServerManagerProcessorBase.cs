@@ -98,7 +98,7 @@ namespace BRARETIA.FiasProtocol
         protected ServerManagerProcessorBase()
         {
             _sqlDataAccess = new SQL.SqlDataAccessFactory().SqlDataAcess(
-                Fias.IsInforExtension ? SQL.Factories.Infor : SQL.Factories.Scitech,
+                Fias.IsInforExtension ? SQL.Factories.Infor : SQL.Factories.Base,
                 GetSqlConnectionString());
         }
 
@@ -277,7 +277,7 @@ namespace BRARETIA.FiasProtocol
             UpdateGuestNameValue(booking, roomNumberAndText, isRoomEmpty);
             UpdateGuestLanguageValue(booking, roomNumberAndText, isRoomEmpty);
 
-            if (Fias.IsInforExtension)
+            if (Fias.IsInforExtension || Fias.IsOptimaExtension)
             {
                 UpdateGuestVipStatus(booking, roomNumberAndText, isRoomEmpty);
             }
@@ -377,11 +377,27 @@ namespace BRARETIA.FiasProtocol
             //strip Room Text from number to get plain room number
             var roomNumber = roomTextAndNumber.StartsWith(RoomText) ? roomTextAndNumber.Substring(RoomText.Length, roomTextAndNumber.Length - RoomText.Length) : roomTextAndNumber;
 
+            // Optima takes the guest VIP status as a number, through its own data access.
+            if (Fias.IsOptimaExtension)
+            {
+                sqlDataAccess = new SQL.SqlDataAccessFactory().SqlDataAcess(SQL.Factories.Optima, sqlDataAccess.SqlConnectionString);
+            }
+
             //Set occupancy status on which type of booking we receive
             switch (booking.BookingType)
             {
                 case "GI":
                 case "GC":
+                    if (Fias.IsOptimaExtension)
+                    {
+                        sqlDataAccess.CreateRoom(int.Parse(DataAdapter.ServerId), roomTextAndNumber, roomNumber,
+                                                 booking.GuestFirstName + " " + booking.GuestLastName, GuestName,
+                                                 booking.GuestLanguage, GuestLanguage,
+                                                 DateTime.UtcNow, DepartureDate, Occupied, floorFolderName,
+                                                 booking.BookingType == "GI" ? 1 : 0, Convert.ToInt32(booking.GuestVipStatus),
+                                                 GuestVipStatus);
+                        break;
+                    }
                     // ServerId must parse as an int, or int.Parse throws here and the caller logs
                     // the error.
                     sqlDataAccess.CreateRoom(int.Parse(DataAdapter.ServerId), roomTextAndNumber, roomNumber,
@@ -392,6 +408,15 @@ namespace BRARETIA.FiasProtocol
                                              GuestVipStatus);
                     break;
                 case "GO":
+                    if (Fias.IsOptimaExtension)
+                    {
+                        sqlDataAccess.CreateRoom(int.Parse(DataAdapter.ServerId), roomTextAndNumber, roomNumber,
+                                                 booking.GuestFirstName + " " + booking.GuestLastName, GuestName,
+                                                 "EN", GuestLanguage,
+                                                 DateTime.UtcNow, DepartureDate, Occupied, floorFolderName, 0, 0,
+                                                 GuestVipStatus);
+                        break;
+                    }
                     sqlDataAccess.CreateRoom(int.Parse(DataAdapter.ServerId), roomTextAndNumber, roomNumber,
                                              booking.GuestFirstName + " " + booking.GuestLastName, GuestName,
                                              "EN", GuestLanguage,
