@@ -24,7 +24,7 @@ namespace System.Data.SqlClient
 
         public string ConnectionString { get; }
 
-        public bool IsOpen { get; private set; }
+        internal bool IsOpen { get; private set; }
 
         public void Open()
         {
