@@ -11,6 +11,8 @@ using System.Reflection;
 using System.Threading;
 using BRARETIA.FiasProtocol;
 using Mongoose.Ews.Server.Data;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace HostExample
 {
@@ -39,6 +41,10 @@ namespace HostExample
 
             var stop = new CancellationTokenSource();
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Cancel(); };
+            // Mono raises CancelKeyPress only while stdin and stdout are a terminal; otherwise Ctrl+C
+            // ends the process before LE is sent, so SIGINT is also waited for here.
+            var sigint = new UnixSignal(Signum.SIGINT);
+            new Thread(() => { sigint.WaitOne(); stop.Cancel(); }) { IsBackground = true }.Start();
             var reader = new Thread(() => interfaceProcessor.Execute(stop.Token));
             reader.Start();
             try

@@ -123,12 +123,26 @@ namespace BRARETIA.Tests
         }
 
         /// <summary>
+        /// Reads one byte; 0 when the processor has closed the connection.
+        /// </summary>
+        public int Read()
+        {
+            _client.ReceiveTimeout = 20000;
+            return _client.GetStream().Read(new byte[1], 0, 1);
+        }
+
+        /// <summary>
         /// Stops the processor as the host does and waits for it to end the link.
         /// </summary>
-        public void Dispose()
+        public void Stop()
         {
             _stop.Cancel();
             _thread?.Join();
+        }
+
+        public void Dispose()
+        {
+            Stop();
             _client?.Close();
             _listener.Stop();
         }

@@ -93,6 +93,18 @@ namespace BRARETIA.Tests
         }
 
         [Fact]
+        public void StopSendsLinkEndAndClosesTheConnection()
+        {
+            using (var pms = new Pms())
+            {
+                pms.Connect(typeof(ElteVia.InterfaceProcessor));
+                pms.Stop();
+                WaitUntil(() => pms.Received().StartsWith(Stx + "LE|DA"));
+                Assert.Equal(0, pms.Read());
+            }
+        }
+
+        [Fact]
         public void CachedBookingsExpire()
         {
             var processor = Create<ElteVia.InterfaceProcessor>();

@@ -180,9 +180,7 @@ namespace BRARETIA.FiasProtocol
 
                 var responseData = Encoding.ASCII.GetString(data, 0, data.Length);
                 Logger.LogDebug(LogCategory.Processor, $"Sent: {responseData}");
-                // The frame starts with STX, so this check on "LE" does not match framed messages
-                // built here.
-                if (!dataRequest.StartsWith(Fias.LinkEnd)) return;
+                if (!dataRequest.TrimStart(Fias.StartFrameChar).StartsWith(Fias.LinkEnd)) return;
 
                 NetStream.Close();
                 Client.Close();
