@@ -12,12 +12,12 @@ namespace BRARETIA.Tests
     {
         public static IEnumerable<object[]> DataAccesses =>
             from name in new[] { "Base", "Infor", "Optima", "Pep" }
-            from floor in new[] { null, "Floor 2" }
-            select new object[] { name, floor };
+            from row in new[] { new[] { null, "EN" }, new[] { "Floor 2", "EN" }, new string[] { null, null } }
+            select new object[] { name, row[0], row[1] };
 
         [Theory]
         [MemberData(nameof(DataAccesses))]
-        public void DataAccessCreatesRoomOnce(string name, string floor)
+        public void DataAccessCreatesRoomOnce(string name, string floor, string language)
         {
             Reset();
             var access = name == "Pep"
@@ -25,8 +25,8 @@ namespace BRARETIA.Tests
                 : new SqlDataAccessFactory().SqlDataAcess((Factories)Enum.Parse(typeof(Factories), name), SqlConnectionString);
             var departure = new DateTime(2026, 12, 31, 12, 0, 0);
             Func<int> createRoom = () => name == "Optima"
-                ? access.CreateRoom(7, "Room201", "201", "John Smith", "Guest Name", "EN", "Guest Language", departure, "Departure Date", "Occupancy Status", floor, 1, 3, "Guest VIP Status")
-                : access.CreateRoom(7, "Room201", "201", "John Smith", "Guest Name", "EN", "Guest Language", departure, "Departure Date", "Occupancy Status", floor, 1, "Gold", "Guest VIP Status");
+                ? access.CreateRoom(7, "Room201", "201", "John Smith", "Guest Name", language, "Guest Language", departure, "Departure Date", "Occupancy Status", floor, 1, 3, "Guest VIP Status")
+                : access.CreateRoom(7, "Room201", "201", "John Smith", "Guest Name", language, "Guest Language", departure, "Departure Date", "Occupancy Status", floor, 1, "Gold", "Guest VIP Status");
 
             var inserted = createRoom();
 
@@ -42,7 +42,7 @@ namespace BRARETIA.Tests
                 { "Pep", new[] { "RoomDD", "RoomGL", "RoomOCC" } },
             }[name];
             Assert.Equal(expected, values.Keys.OrderBy(k => k));
-            Assert.Equal(new[] { "2026-12-31T12:00:00", "EN", "1", room.AlternateId + "\\RoomGL" },
+            Assert.Equal(new[] { "2026-12-31T12:00:00", language, "1", room.AlternateId + "\\RoomGL" },
                 new[] { values["RoomDD"].Value, values["RoomGL"].Value, values["RoomOCC"].Value, values["RoomGL"].AlternateId });
             Assert.Equal(expected.Length + 1 + (floor == null ? 0 : 1), inserted);
 

@@ -126,17 +126,17 @@ namespace SQL
                                 string floorName, int occupancyCount, string guestVipStatus, string guestVipStatusDescription)
         {
             using (var conn = new SqlConnection(SqlConnectionString))
+            // The command text comes from the property, so the script and this method must
+            // stay in step. Each @ name the script uses, other than the variables it declares
+            // itself, needs a parameter below.
+            using (var command = new SqlCommand(CreateRoomCommand, conn))
             {
                 conn.Open();
-                // The command text comes from the property, so the script and this method must
-                // stay in step. Each @ name the script uses, other than the variables it declares
-                // itself, needs a parameter below.
-                var command = new SqlCommand(CreateRoomCommand, conn);
                 command.Parameters.AddWithValue("@ServerId", serverId);
                 command.Parameters.AddWithValue("@RoomName", roomName);
                 command.Parameters.AddWithValue("@GuestName", guestName);
                 command.Parameters.AddWithValue("@GuestNameDescription", guestNameDescription);
-                command.Parameters.AddWithValue("@GuestLanguage", guestLanguage);
+                command.Parameters.AddWithValue("@GuestLanguage", (object)guestLanguage ?? DBNull.Value);
                 command.Parameters.AddWithValue("@GuestLanguageDecscription", guestLanguageDescription);
                 // Sent as a DateTime. The script turns it into ISO 8601 text for the RoomDD value.
                 command.Parameters.AddWithValue("@DepartureDateUTC", departureDateTimeUtc);
@@ -242,14 +242,14 @@ namespace SQL
                                 string floorName, int occupancyCount, string guestVipStatus, string guestVipStatusDescription)
         {
             using (var conn = new SqlConnection(SqlConnectionString))
+            using (var command = new SqlCommand(CreateRoomCommand, conn))
             {
                 conn.Open();
-                var command = new SqlCommand(CreateRoomCommand, conn);
                 command.Parameters.AddWithValue("@ServerId", serverId);
                 command.Parameters.AddWithValue("@RoomName", roomName);
                 command.Parameters.AddWithValue("@GuestName", guestName);
                 command.Parameters.AddWithValue("@GuestNameDescription", guestNameDescription);
-                command.Parameters.AddWithValue("@GuestLanguage", guestLanguage);
+                command.Parameters.AddWithValue("@GuestLanguage", (object)guestLanguage ?? DBNull.Value);
                 command.Parameters.AddWithValue("@GuestLanguageDecscription", guestLanguageDescription);
                 command.Parameters.AddWithValue("@DepartureDateUTC", departureDateTimeUtc);
                 command.Parameters.AddWithValue("@DepartureDateDescription", departureDateDescription);

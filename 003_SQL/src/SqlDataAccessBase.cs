@@ -26,20 +26,21 @@ namespace SQL
 
         /// <summary>
         /// The VIP arguments are accepted for the interface but never sent. Returns the number of
-        /// rows inserted: up to 6 for a new floor and room, and 0 on a repeat call. The remaining
-        /// string arguments must not be null, because a null value is not sent as a parameter.
+        /// rows inserted: up to 6 for a new floor and room, and 0 on a repeat call. A null guest
+        /// language is stored as NULL. The remaining string arguments must not be null, because a
+        /// null value is not sent as a parameter.
         /// </summary>
         public int CreateRoom(int serverId, string roomName, string roomAlternateId, string guestName, string guestNameDescription, string guestLanguage, string guestLanguageDescription, DateTime departureDateTimeUtc, string departureDateDescription, string roomOccupancyDescription, string floorName, int occupancyCount, string guestVipStatus, string guestVipStatusDescription)
         {
             using (var connection = new SqlConnection(this.SqlConnectionString))
+            using (var command = new SqlCommand(this.CreateRoomCommand, connection))
             {
                 connection.Open();
-                var command = new SqlCommand(this.CreateRoomCommand, connection);
                 command.Parameters.AddWithValue("@ServerId", serverId);
                 command.Parameters.AddWithValue("@RoomName", roomName);
                 command.Parameters.AddWithValue("@GuestName", guestName);
                 command.Parameters.AddWithValue("@GuestNameDescription", guestNameDescription);
-                command.Parameters.AddWithValue("@GuestLanguage", guestLanguage);
+                command.Parameters.AddWithValue("@GuestLanguage", (object)guestLanguage ?? DBNull.Value);
                 command.Parameters.AddWithValue("@GuestLanguageDecscription", guestLanguageDescription);
                 // Written as ISO 8601 text without conversion, so the value must already be UTC.
                 command.Parameters.AddWithValue("@DepartureDateUTC", departureDateTimeUtc);

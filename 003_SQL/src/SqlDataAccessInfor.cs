@@ -22,14 +22,14 @@ namespace SQL
         public int CreateRoom(int serverId, string roomName, string roomAlternateId, string guestName, string guestNameDescription, string guestLanguage, string guestLanguageDescription, DateTime departureDateTimeUtc, string departureDateDescription, string roomOccupancyDescription, string floorName, int occupancyCount, string guestVipStatus, string guestVipStatusDescription)
         {
             using (var connection = new SqlConnection(this.SqlConnectionString))
+            using (var command = new SqlCommand(this.CreateRoomCommand, connection))
             {
                 connection.Open();
-                var command = new SqlCommand(this.CreateRoomCommand, connection);
                 command.Parameters.AddWithValue("@ServerId", serverId);
                 command.Parameters.AddWithValue("@RoomName", roomName);
                 command.Parameters.AddWithValue("@GuestName", guestName);
                 command.Parameters.AddWithValue("@GuestNameDescription", guestNameDescription);
-                command.Parameters.AddWithValue("@GuestLanguage", guestLanguage);
+                command.Parameters.AddWithValue("@GuestLanguage", (object)guestLanguage ?? DBNull.Value);
                 command.Parameters.AddWithValue("@GuestLanguageDecscription", guestLanguageDescription);
                 // Stored as ISO 8601 text (style 126) and written without conversion, so the
                 // caller must already supply UTC.

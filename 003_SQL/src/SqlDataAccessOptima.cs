@@ -36,9 +36,9 @@ namespace SQL
         public int CreateRoom(int serverId, string roomName, string roomAlternateId, string guestName, string guestNameDescription, string guestLanguage, string guestLanguageDescription, DateTime departureDateTimeUtc, string departureDateDescription, string roomOccupancyDescription, string floorName, int occupancyCount, int guestVipStatus, string guestVipStatusDescription)
         {
             using (var connection = new SqlConnection(this.SqlConnectionString))
+            using (var command = new SqlCommand(this.CreateRoomCommand, connection))
             {
                 connection.Open();
-                var command = new SqlCommand(this.CreateRoomCommand, connection);
                 // Every value sent with AddWithValue must be non-null. A null Value is not sent to
                 // the server, so the script fails on the undeclared parameter. Use DBNull.Value
                 // for SQL NULL.
@@ -46,7 +46,7 @@ namespace SQL
                 command.Parameters.AddWithValue("@RoomName", roomName);
                 command.Parameters.AddWithValue("@GuestName", guestName);
                 command.Parameters.AddWithValue("@GuestNameDescription", guestNameDescription);
-                command.Parameters.AddWithValue("@GuestLanguage", guestLanguage);
+                command.Parameters.AddWithValue("@GuestLanguage", (object)guestLanguage ?? DBNull.Value);
                 // The misspelled parameter name must stay identical to the one in
                 // CreateRoomCommand.
                 command.Parameters.AddWithValue("@GuestLanguageDecscription", guestLanguageDescription);

@@ -65,12 +65,12 @@ namespace SQL
         public int CreateRoom(int serverId, string roomName, string roomAlternateId, string guestName, string guestNameDescription, string guestLanguage, string guestLanguageDescription, DateTime departureDateTimeUtc, string departureDateDescription, string roomOccupancyDescription, string floorName, int occupancyCount, string guestVipStatus, string guestVipStatusDescription)
         {
             using (SqlConnection conn = new SqlConnection(SqlConnectionString))
+            using (SqlCommand cmd = new SqlCommand(CreateRoomCommand, conn))
             {
                 conn.Open();
-                SqlCommand cmd = new SqlCommand(CreateRoomCommand, conn);
                 cmd.Parameters.AddWithValue("@ServerId", serverId);
                 cmd.Parameters.AddWithValue("@RoomName", roomName);
-                cmd.Parameters.AddWithValue("@GuestLanguage", guestLanguage);
+                cmd.Parameters.AddWithValue("@GuestLanguage", (object)guestLanguage ?? System.DBNull.Value);
                 cmd.Parameters.AddWithValue("@GuestLanguageDecscription", guestLanguageDescription);
                 cmd.Parameters.AddWithValue("@DepartureDateUTC", departureDateTimeUtc);
                 cmd.Parameters.AddWithValue("@DepartureDateDescription", departureDateDescription);

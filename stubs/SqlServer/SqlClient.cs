@@ -79,7 +79,7 @@ namespace System.Data.SqlClient
         }
     }
 
-    public class SqlCommand
+    public class SqlCommand : IDisposable
     {
         public SqlCommand(string commandText, SqlConnection connection)
         {
@@ -92,6 +92,10 @@ namespace System.Data.SqlClient
         public SqlConnection Connection { get; }
 
         public SqlParameterCollection Parameters { get; } = new SqlParameterCollection();
+
+        public void Dispose()
+        {
+        }
 
         /// <summary>
         /// Runs the batch and returns the number of rows it inserted.
