@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -31,10 +32,22 @@ namespace BRARETIA.Tests
             Assert.Equal(new[] { "RoomDD", "RoomGL", "RoomGN", "RoomOCC" }, values.Keys.OrderBy(k => k));
             Assert.Equal(new[] { "John Smith", "EN", "1" }, new[] { values["RoomGN"], values["RoomGL"], values["RoomOCC"] });
 
-            Process(interfaceProcessor, manager, "GC|RN101|G#1001|GNSmith|GFJane|GLDE|GD270102|GSN|");
+            // The departure is stored in UTC; here the machine is five hours west of it.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Bogota");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Process(interfaceProcessor, manager, "GC|RN101|G#1001|GNSmith|GFJane|GLDE|GD270102|GSN|");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             values = Room("Room101");
             Assert.Equal(new[] { "Jane Smith", "DE", "1" }, new[] { values["RoomGN"], values["RoomGL"], values["RoomOCC"] });
-            Assert.StartsWith("2027-01-0", values["RoomDD"]);
+            Assert.Equal("2027-01-02T17:00:00", values["RoomDD"]);
 
             Process(interfaceProcessor, manager, "GO|RN101|G#1001|GSN|");
             values = Room("Room101");

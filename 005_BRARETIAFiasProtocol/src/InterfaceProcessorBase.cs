@@ -76,14 +76,14 @@ namespace BRARETIA.FiasProtocol
 
             var grmsNamingCsvFileDirectory = new FileInfo(Fias.CsvDirectory + "\\" + GrmsCsvFileName);
 
-            // Missing file leaves the stored naming data untouched rather than overwriting it with
-            // an empty list.
+            // A missing or unreadable file leaves the stored naming data untouched rather than
+            // overwriting it with an empty or partial list.
             if (!grmsNamingCsvFileDirectory.Exists || !grmsNamingCsvFileDirectory.FullName.EndsWith(".csv")) return;
-            ReadAndProcessCsvFile(grmsNamingCsvFileDirectory, csvFileInfoArray);
+            if (!ReadAndProcessCsvFile(grmsNamingCsvFileDirectory, csvFileInfoArray)) return;
             SaveGrmsNamingInfo(csvFileInfoArray);
         }
 
-        private static void ReadAndProcessCsvFile(FileInfo grmsNamingCsvFileDirectory, GrmsNamingFileInfoObjects csvFileInfoArray)
+        private static bool ReadAndProcessCsvFile(FileInfo grmsNamingCsvFileDirectory, GrmsNamingFileInfoObjects csvFileInfoArray)
         {
             try
             {
@@ -97,7 +97,7 @@ namespace BRARETIA.FiasProtocol
                         if (line != null && line.StartsWith(RoomLookUpString))
                         {
                             // Each row needs at least three comma-separated columns; a shorter row
-                            // throws and ends reading, dropping the rest of the file.
+                            // throws and the whole file is rejected.
                             var splits = line.Split(',');
                             var fileInfo = new GrmsNamingFileInfo()
                             {
@@ -114,7 +114,9 @@ namespace BRARETIA.FiasProtocol
             catch (Exception e)
             {
                 Logger.LogError(LogCategory.Processor, "The file could not be read. Exception: " + e.Message);
+                return false;
             }
+            return true;
         }
 
         public void GetServerEndPoint()
@@ -145,7 +147,9 @@ namespace BRARETIA.FiasProtocol
             }
             try
             {
-                // A fresh client is needed because a closed TcpClient cannot reconnect.
+                // A fresh client is needed because a closed TcpClient cannot reconnect. The old
+                // one, with its stream, is closed first.
+                Client.Close();
                 Client = new TcpClient();
                 Client.Connect(ServerEndPoint);
                 Logger.LogDebug("Connected to server...");

@@ -366,9 +366,10 @@ namespace BRARETIA.FiasProtocol
             catch (Exception e)
             {
                 Logger.LogError(LogCategory.Processor, e.Message);
+                // This booking's values were not written, so the value updates still run.
+                ObjectsCreatedWithBookingValues = false;
             }
 
-            // After an exception the flag keeps whatever value the previous booking left in it.
             return roomTextAndNumber;
         }
 
@@ -554,12 +555,11 @@ namespace BRARETIA.FiasProtocol
                                             Convert.ToInt32(splitString[2]), checkOutHour, checkOutMinute, 0)
                         .AddYears(2000);
 
-                    // The UTC offset of this machine is added to the local checkout time, so the
-                    // stored value is in UTC. Only whole hours are taken, so a zone offset such as
-                    // +5:30 loses its thirty minutes.
-                    var ts = (DateTime.UtcNow - DateTime.Now);
+                    // This machine's UTC offset at that time is taken from the local checkout time,
+                    // so the stored value is in UTC.
+                    var ts = TimeZoneInfo.Local.GetUtcOffset(time);
 
-                    DataAdapter.ModifyValueItemValue(roomDDValueItem, time.AddHours(ts.Hours));
+                    DataAdapter.ModifyValueItemValue(roomDDValueItem, time.Subtract(ts));
                 }
                 catch (Exception ex)
                 {
@@ -707,7 +707,11 @@ namespace BRARETIA.FiasProtocol
 
         public static string GetSqlConnectionString()
         {
-            var efConnectionString = new Mongoose.Service.Data.MongooseDbContext().ObjectContext.Connection.ConnectionString;
+            string efConnectionString;
+            using (var dbContext = new Mongoose.Service.Data.MongooseDbContext())
+            {
+                efConnectionString = dbContext.ObjectContext.Connection.ConnectionString;
+            }
 
             var pos = efConnectionString.IndexOf("provider connection string=", StringComparison.Ordinal);
             // The skipped length counts "provider connection string=" plus one quote character, so

@@ -6,9 +6,13 @@ using System.Configuration;
 
 namespace Mongoose.Service.Data
 {
-    public class MongooseDbContext
+    public class MongooseDbContext : IDisposable
     {
         public ObjectContext ObjectContext { get; } = new ObjectContext();
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ObjectContext
