@@ -555,11 +555,9 @@ namespace BRARETIA.FiasProtocol
                                             Convert.ToInt32(splitString[2]), checkOutHour, checkOutMinute, 0)
                         .AddYears(2000);
 
-                    // This machine's UTC offset at that time is taken from the local checkout time,
-                    // so the stored value is in UTC.
-                    var ts = TimeZoneInfo.Local.GetUtcOffset(time);
-
-                    DataAdapter.ModifyValueItemValue(roomDDValueItem, time.Subtract(ts));
+                    // The local checkout time is converted with this machine's zone, so the stored
+                    // value is in UTC.
+                    DataAdapter.ModifyValueItemValue(roomDDValueItem, time.ToUniversalTime());
                 }
                 catch (Exception ex)
                 {
