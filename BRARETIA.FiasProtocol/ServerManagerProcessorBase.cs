@@ -170,7 +170,7 @@ namespace BRARETIA.FiasProtocol
         /// <returns>The <see cref="EwsServerDataAdapter"/> that was created.</returns>
         public EwsServerDataAdapter CreateEwsServer()
         {
-            return EwsServerDataAdapter.ConnectNew(ServerName, ServerAddress, "PMSRealm", UserName, Password, true, true, "Mongoose.Ews.Server.dll", "Mongoose.Ews.Server.MongooseEwsServiceHost");
+            return EwsServerDataAdapter.ConnectNew(ServerName, ServerAddress, Fias.PmsRealm, UserName, Password, true, true, "Mongoose.Ews.Server.dll", "Mongoose.Ews.Server.MongooseEwsServiceHost");
         }
 
         public void EnsureServerParameters()
@@ -220,7 +220,7 @@ namespace BRARETIA.FiasProtocol
         protected void SaveRoomCount(int rooms)
         {
             // The count is stored as text in the "RoomCount" processor value and saved at once.
-            var rmCount = (this as IProcessorValueHelper).FindOrCreateProcessorValue("RoomCount", null, null);
+            var rmCount = (this as IProcessorValueHelper).FindOrCreateProcessorValue(Fias.RoomCountProcessorValueKey, null, null);
             rmCount.Value = rooms.ToString();
             ((IDataSource<ProcessorValue>)ProcessorValueSource).Save();
         }
@@ -234,14 +234,14 @@ namespace BRARETIA.FiasProtocol
             {
                 // Each booking is removed only after it is processed. An exception stops the loop,
                 // and the failed item and the rest stay cached for the next run.
-                foreach (var key in Cache.Keys("FIAS"))
+                foreach (var key in Cache.Keys(Fias.CacheTenantName))
                 {
-                    var booking = (Booking)Cache.RetrieveItem(key, "FIAS");
+                    var booking = (Booking)Cache.RetrieveItem(key, Fias.CacheTenantName);
 
                     SetEwsValues(booking);
 
                     //once we're done, delete from cache
-                    Cache.DeleteItem(key, "FIAS");
+                    Cache.DeleteItem(key, Fias.CacheTenantName);
                 }
             }
             catch (Exception e)
@@ -288,7 +288,7 @@ namespace BRARETIA.FiasProtocol
             try
             {
                 //deserialize the Csv Grms info
-                var data = Fias.GetGrmsNamingInfo(this.FindOrCreateProcessorValue("GrmsNamingCsvInfo")) ?? new GrmsNamingFileInfoObjects();
+                var data = Fias.GetGrmsNamingInfo(this.FindOrCreateProcessorValue(Fias.GrmsNamingCsvInfoProcessorValueKey)) ?? new GrmsNamingFileInfoObjects();
 
                 if (data.GrmsNamingInfos != null && data.GrmsNamingInfos.Count != 0)
                 {
@@ -387,15 +387,15 @@ namespace BRARETIA.FiasProtocol
             //Set occupancy status on which type of booking we receive
             switch (booking.BookingType)
             {
-                case "GI":
-                case "GC":
+                case Fias.GuestCheckIn:
+                case Fias.GuestDataChange:
                     if (Fias.IsOptimaExtension)
                     {
                         sqlDataAccess.CreateRoom(int.Parse(DataAdapter.ServerId), roomTextAndNumber, roomNumber,
                                                  booking.GuestFirstName + " " + booking.GuestLastName, GuestName,
                                                  booking.GuestLanguage, GuestLanguage,
                                                  DateTime.UtcNow, DepartureDate, Occupied, floorFolderName,
-                                                 booking.BookingType == "GI" ? 1 : 0, Convert.ToInt32(booking.GuestVipStatus),
+                                                 booking.BookingType == Fias.GuestCheckIn ? 1 : 0, Convert.ToInt32(booking.GuestVipStatus),
                                                  GuestVipStatus);
                         break;
                     }
@@ -405,10 +405,10 @@ namespace BRARETIA.FiasProtocol
                                              booking.GuestFirstName + " " + booking.GuestLastName, GuestName,
                                              booking.GuestLanguage, GuestLanguage,
                                              DateTime.UtcNow, DepartureDate, Occupied, floorFolderName,
-                                             booking.BookingType == "GI" ? 1 : 0, booking.GuestVipStatus,
+                                             booking.BookingType == Fias.GuestCheckIn ? 1 : 0, booking.GuestVipStatus,
                                              GuestVipStatus);
                     break;
-                case "GO":
+                case Fias.GuestCheckOut:
                     if (Fias.IsOptimaExtension)
                     {
                         sqlDataAccess.CreateRoom(int.Parse(DataAdapter.ServerId), roomTextAndNumber, roomNumber,
@@ -443,12 +443,12 @@ namespace BRARETIA.FiasProtocol
             try
             {
                 var roomOccValueItem = DataAdapter.ValueItems.FirstOrDefault(x => x.Parent.Name == roomTextAndNumber
-                    && x.Name == "RoomOCC") ?? EwsValueItem(roomTextAndNumber, "RoomOCC");
+                    && x.Name == Fias.OccupancyEwsName) ?? EwsValueItem(roomTextAndNumber, Fias.OccupancyEwsName);
 
                 //set occupancy status to true
                 switch (booking.BookingType)
                 {
-                    case "GI":
+                    case Fias.GuestCheckIn:
                         // Shared rooms keep a guest count in RoomOCC: each shared check-in adds
                         // one and each shared check-out removes one.
                         if (booking.SharedFlag)
@@ -477,7 +477,7 @@ namespace BRARETIA.FiasProtocol
                         }
                         break;
 
-                    case "GO":
+                    case Fias.GuestCheckOut:
                         if (booking.SharedFlag)
                         {
                             if (roomOccValueItem.Value == null)
@@ -533,7 +533,7 @@ namespace BRARETIA.FiasProtocol
             // The value item is found by its parent's name and its value name. If it is missing it
             // is created under the room folder.
             var roomDDValueItem = DataAdapter.ValueItems.FirstOrDefault(x => x.Parent.Name == roomTextAndNumber
-                && x.Name == "RoomDD") ?? EwsValueItem(roomTextAndNumber, "RoomDD");
+                && x.Name == Fias.DepartureDayEwsName) ?? EwsValueItem(roomTextAndNumber, Fias.DepartureDayEwsName);
 
             //check departure date
             if (booking.GuestDepartureDateTime != null)
@@ -573,7 +573,7 @@ namespace BRARETIA.FiasProtocol
             try
             {
                 var roomGNValueItem = DataAdapter.ValueItems.FirstOrDefault(x => x.Parent.Name == roomTextAndNumber
-                    && x.Name == "RoomGN") ?? EwsValueItem(roomTextAndNumber, "RoomGN");
+                    && x.Name == Fias.GuestNameEwsName) ?? EwsValueItem(roomTextAndNumber, Fias.GuestNameEwsName);
 
                 // An emptied room has its name cleared. A GI or GC overwrites it, and any other
                 // type leaves it as it is.
@@ -581,7 +581,7 @@ namespace BRARETIA.FiasProtocol
                 {
                     DataAdapter.ModifyValueItemValue(roomGNValueItem, string.Empty);
                 }
-                else if (booking.BookingType == "GI" || booking.BookingType == "GC")
+                else if (booking.BookingType == Fias.GuestCheckIn || booking.BookingType == Fias.GuestDataChange)
                 {
                     //Set Guest Name
                     DataAdapter.ModifyValueItemValue(roomGNValueItem, booking.GuestFirstName + " " + booking.GuestLastName);
@@ -598,14 +598,14 @@ namespace BRARETIA.FiasProtocol
             try
             {
                 var roomGLValueItem = DataAdapter.ValueItems.FirstOrDefault(x => x.Parent.Name == roomTextAndNumber
-                    && x.Name == "RoomGL") ?? EwsValueItem(roomTextAndNumber, "RoomGL");
+                    && x.Name == Fias.GuestLanguageEwsName) ?? EwsValueItem(roomTextAndNumber, Fias.GuestLanguageEwsName);
 
                 if (isRoomEmpty)
                 {
                     // An emptied room gets the language "EA" instead of an empty value.
                     DataAdapter.ModifyValueItemValue(roomGLValueItem, "EA");
                 }
-                else if (booking.BookingType == "GI" || booking.BookingType == "GC")
+                else if (booking.BookingType == Fias.GuestCheckIn || booking.BookingType == Fias.GuestDataChange)
                 {
                     //Set Guest Language
                     DataAdapter.ModifyValueItemValue(roomGLValueItem, booking.GuestLanguage);
@@ -622,13 +622,13 @@ namespace BRARETIA.FiasProtocol
             try
             {
                 var roomGVValueItem = DataAdapter.ValueItems.FirstOrDefault(x => x.Parent.Name == roomTextAndNumber
-                    && x.Name == "RoomGV") ?? EwsValueItem(roomTextAndNumber, "RoomGV");
+                    && x.Name == Fias.GuestVipStatusEwsName) ?? EwsValueItem(roomTextAndNumber, Fias.GuestVipStatusEwsName);
 
                 if (isRoomEmpty)
                 {
                     DataAdapter.ModifyValueItemValue(roomGVValueItem, "");
                 }
-                else if (booking.BookingType == "GI" || booking.BookingType == "GC")
+                else if (booking.BookingType == Fias.GuestCheckIn || booking.BookingType == Fias.GuestDataChange)
                     //Set Guest VIP Status
                     DataAdapter.ModifyValueItemValue(roomGVValueItem, booking.GuestVipStatus);
             }
@@ -666,30 +666,30 @@ namespace BRARETIA.FiasProtocol
         {
             switch (valueName)
             {
-                case "RoomOCC":
+                case Fias.OccupancyEwsName:
                     // Each value's alternate id is the folder's alternate id plus the value name,
                     // so a given value name appears at most once per room.
                     valueItem = DataAdapter.AddValueItem(roomFolder.AlternateId + valueName, valueName, Occupied,
                                                                     EwsValueTypeEnum.Integer, EwsValueWriteableEnum.ReadOnly, EwsValueForceableEnum.NotForceable,
                                                                     EwsValueStateEnum.Good, null, roomFolder);
                     break;
-                case "RoomDD":
+                case Fias.DepartureDayEwsName:
                     valueItem = DataAdapter.AddValueItem(roomFolder.AlternateId + valueName, valueName, DepartureDate,
                                                                     EwsValueTypeEnum.DateTime, EwsValueWriteableEnum.ReadOnly, EwsValueForceableEnum.NotForceable,
                                                                     EwsValueStateEnum.Good, null, roomFolder);
                     break;
-                case "RoomGN":
+                case Fias.GuestNameEwsName:
                     valueItem = DataAdapter.AddValueItem(roomFolder.AlternateId + valueName, valueName, GuestName,
                                                                     EwsValueTypeEnum.String, EwsValueWriteableEnum.ReadOnly,
                                                                     EwsValueForceableEnum.NotForceable,
                                                                     EwsValueStateEnum.Good, roomFolder: roomFolder);
                     break;
-                case "RoomGL":
+                case Fias.GuestLanguageEwsName:
                     valueItem = DataAdapter.AddValueItem(roomFolder.AlternateId + valueName, valueName, GuestLanguage,
                                                                     EwsValueTypeEnum.String, EwsValueWriteableEnum.ReadOnly, EwsValueForceableEnum.NotForceable,
                                                                     EwsValueStateEnum.Good, roomFolder: roomFolder);
                     break;
-                case "RoomGV":
+                case Fias.GuestVipStatusEwsName:
                     valueItem = DataAdapter.AddValueItem(roomFolder.AlternateId + valueName, valueName, GuestVipStatus,
                                                                     EwsValueTypeEnum.String, EwsValueWriteableEnum.ReadOnly,
                                                                     EwsValueForceableEnum.NotForceable,
