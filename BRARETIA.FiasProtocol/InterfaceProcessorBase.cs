@@ -242,18 +242,17 @@ namespace BRARETIA.FiasProtocol
                 // through the residual buffer.
                 var bytes = new byte[256];
                 var bytesRead = NetStream.Read(bytes, 0, bytes.Length);
-                var s = Encoding.ASCII.GetString(bytes, 0, bytesRead);
-                Logger.LogDebug(LogCategory.Processor, "Received: " + s);
+                var message = Encoding.ASCII.GetString(bytes, 0, bytesRead);
+                Logger.LogDebug(LogCategory.Processor, "Received: " + message);
 
                 // If any residual string remains from the last run - Add it to the current one
                 if (_saveS != "")
                 {
-                    s = _saveS + s;
+                    message = _saveS + message;
                     _saveS = "";
                 }
 
                 // Check of final character is the end character - if not then store it for the next loop
-                var message = s;
                 // Everything after the last ETX is an incomplete frame kept for the next read.
                 var iend = message.LastIndexOf(Fias.EndFrameChar);
                 if (iend == -1)
@@ -323,9 +322,8 @@ namespace BRARETIA.FiasProtocol
                 case Fias.LinkStart:
                     // On link start the PMS is sent the link description, the record templates and
                     // a heartbeat in that order, then a resync.
-                    foreach (var t in Fias.DataToRequest)
+                    foreach (var requestData in Fias.DataToRequest)
                     {
-                        var requestData = t;
                         SendRequestedData(requestData);
                     }
 

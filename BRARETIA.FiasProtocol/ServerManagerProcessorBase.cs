@@ -220,9 +220,9 @@ namespace BRARETIA.FiasProtocol
         protected void SaveRoomCount(int rooms)
         {
             // The count is stored as text in the "RoomCount" processor value and saved at once.
-            var rmCount = (this as IProcessorValueHelper).FindOrCreateProcessorValue(Fias.RoomCountProcessorValueKey, null, null);
-            rmCount.Value = rooms.ToString();
-            ((IDataSource<ProcessorValue>)ProcessorValueSource).Save();
+            var roomCount = this.FindOrCreateProcessorValue(Fias.RoomCountProcessorValueKey);
+            roomCount.Value = rooms.ToString();
+            ProcessorValueSource.Save();
         }
 
         /// <summary>
@@ -465,10 +465,7 @@ namespace BRARETIA.FiasProtocol
                                 // A value that does not parse counts as 0, so the check-in sets 1.
                                 int.TryParse(roomOccValueItem.Value, out sharedGuestNumber);
 
-                                var guestNumber = sharedGuestNumber;
-                                var guestNumberUpdate = guestNumber + 1;
-
-                                DataAdapter.ModifyValueItemValue(roomOccValueItem, guestNumberUpdate);
+                                DataAdapter.ModifyValueItemValue(roomOccValueItem, sharedGuestNumber + 1);
                             }
                         }
                         else
