@@ -58,7 +58,7 @@ namespace BRARETIA.FiasProtocol
         private DateTime _linkAliveTime = DateTime.UtcNow;
 
         // Save any residual string that may not be completed
-        private string _saveS = string.Empty;
+        private string _residualMessage = string.Empty;
 
         // Save new messages after message separation
         private List<string> _messageStack = new List<string>();
@@ -72,22 +72,22 @@ namespace BRARETIA.FiasProtocol
 
         public void GetGrmsFileInfo()
         {
-            var csvFileInfoArray = new GrmsNamingFileInfoObjects { GrmsNamingInfos = new List<GrmsNamingFileInfo>() };
+            var csvFileInfos = new GrmsNamingFileInfoObjects { GrmsNamingInfos = new List<GrmsNamingFileInfo>() };
 
-            var grmsNamingCsvFileDirectory = new FileInfo(Fias.CsvDirectory + "\\" + GrmsCsvFileName);
+            var grmsNamingCsvFile = new FileInfo(Fias.CsvDirectory + "\\" + GrmsCsvFileName);
 
             // A missing or unreadable file leaves the stored naming data untouched rather than
             // overwriting it with an empty or partial list.
-            if (!grmsNamingCsvFileDirectory.Exists || !grmsNamingCsvFileDirectory.FullName.EndsWith(".csv")) return;
-            if (!ReadAndProcessCsvFile(grmsNamingCsvFileDirectory, csvFileInfoArray)) return;
-            SaveGrmsNamingInfo(csvFileInfoArray);
+            if (!grmsNamingCsvFile.Exists || !grmsNamingCsvFile.FullName.EndsWith(".csv")) return;
+            if (!ReadAndProcessCsvFile(grmsNamingCsvFile, csvFileInfos)) return;
+            SaveGrmsNamingInfo(csvFileInfos);
         }
 
-        private static bool ReadAndProcessCsvFile(FileInfo grmsNamingCsvFileDirectory, GrmsNamingFileInfoObjects csvFileInfoArray)
+        private static bool ReadAndProcessCsvFile(FileInfo grmsNamingCsvFile, GrmsNamingFileInfoObjects csvFileInfos)
         {
             try
             {
-                using (var sr = new StreamReader(grmsNamingCsvFileDirectory.FullName))
+                using (var sr = new StreamReader(grmsNamingCsvFile.FullName))
                 {
                     while (!sr.EndOfStream)
                     {
@@ -105,7 +105,7 @@ namespace BRARETIA.FiasProtocol
                                 FloorNumber = splits[1],
                                 RoomNumber = splits[2]
                             };
-                            csvFileInfoArray.GrmsNamingInfos.Add(fileInfo);
+                            csvFileInfos.GrmsNamingInfos.Add(fileInfo);
                         }
                     }
                 }
@@ -160,11 +160,11 @@ namespace BRARETIA.FiasProtocol
                 _isDataSwapRequired = true;
                 return true;
             }
-            catch (Exception conect)
+            catch (Exception ex)
             {
                 _connect.ConnectionStatus = "1";
                 _connect.LastConnectionDateTime = DateTime.UtcNow.ToString(CultureInfo.InvariantCulture);
-                Logger.LogError(LogCategory.Processor, $"Connection Exception: {conect}");
+                Logger.LogError(LogCategory.Processor, $"Connection Exception: {ex}");
                 Fias.ConnectionAlive = false;
                 return false;
             }
@@ -246,10 +246,10 @@ namespace BRARETIA.FiasProtocol
                 Logger.LogDebug(LogCategory.Processor, "Received: " + message);
 
                 // If any residual string remains from the last run - Add it to the current one
-                if (_saveS != "")
+                if (_residualMessage != "")
                 {
-                    message = _saveS + message;
-                    _saveS = "";
+                    message = _residualMessage + message;
+                    _residualMessage = "";
                 }
 
                 // Check of final character is the end character - if not then store it for the next loop
@@ -257,14 +257,14 @@ namespace BRARETIA.FiasProtocol
                 var iend = message.LastIndexOf(Fias.EndFrameChar);
                 if (iend == -1)
                 {
-                    _saveS = message;
+                    _residualMessage = message;
                     message = string.Empty;
                 }
                 else if (iend != (message.Length - 1))
                 {
                     // The residue starts at the ETX itself, so the next read begins with a leading
                     // ETX that splits into an empty entry.
-                    _saveS = message.Substring(iend, message.Length - iend);
+                    _residualMessage = message.Substring(iend, message.Length - iend);
                     // Drops the final ETX so splitting yields whole frames.
                     message = message.Substring(0, iend);
                 }
@@ -315,9 +315,9 @@ namespace BRARETIA.FiasProtocol
             }
         }
 
-        private void ProcessMessageByType(string value, string line)
+        private void ProcessMessageByType(string messageType, string message)
         {
-            switch (value)
+            switch (messageType)
             {
                 case Fias.LinkStart:
                     // On link start the PMS is sent the link description, the record templates and
@@ -351,15 +351,15 @@ namespace BRARETIA.FiasProtocol
                     break;
 
                 case Fias.GuestCheckOut:
-                    AddBookingInCache(line, Fias.GuestCheckOut);
+                    AddBookingInCache(message, Fias.GuestCheckOut);
                     break;
 
                 case Fias.GuestDataChange:
-                    AddBookingInCache(line, Fias.GuestDataChange);
+                    AddBookingInCache(message, Fias.GuestDataChange);
                     break;
 
                 case Fias.GuestCheckIn:
-                    AddBookingInCache(line, Fias.GuestCheckIn);
+                    AddBookingInCache(message, Fias.GuestCheckIn);
                     break;
 
                 case Fias.LinkEnd:
@@ -369,7 +369,7 @@ namespace BRARETIA.FiasProtocol
                     break;
 
                 default:
-                    Logger.LogDebug(LogCategory.Processor, "Unknown Message: " + value);
+                    Logger.LogDebug(LogCategory.Processor, "Unknown Message: " + messageType);
                     break;
             }
         }
@@ -426,9 +426,9 @@ namespace BRARETIA.FiasProtocol
         protected void SaveConnection(Connection item)
         {
             // Stored as JSON in a processor value and committed right away.
-            var csvJson = item.ToJSON();
+            var json = item.ToJSON();
             var pv = this.FindOrCreateProcessorValue(ConnectionStatusProcessorValueKey);
-            pv.Value = csvJson;
+            pv.Value = json;
             ProcessorValueSource.Save();
         }
 

@@ -260,9 +260,9 @@ namespace BRARETIA.FiasProtocol
 
             // The lookup name is RoomText joined straight to the room number. With the default
             // "Room" and number 101 it is "Room101".
-            string roomNumberAndText = RoomText + booking.RoomNumber;
+            string roomTextAndNumber = RoomText + booking.RoomNumber;
 
-            roomNumberAndText = FindOrCreateRoomInEws(booking, roomNumberAndText);
+            roomTextAndNumber = FindOrCreateRoomInEws(booking, roomTextAndNumber);
 
             // When this booking created the room, the SQL call has already written occupancy,
             // guest name, language and date, so the separate value updates are skipped.
@@ -272,14 +272,14 @@ namespace BRARETIA.FiasProtocol
             }
 
             //check booking type and set occupied accordingly
-            bool isRoomEmpty = UpdateRoomOccupancyValue(booking, roomNumberAndText, false);
-            UpdateDepartureDateValue(booking, roomNumberAndText);
-            UpdateGuestNameValue(booking, roomNumberAndText, isRoomEmpty);
-            UpdateGuestLanguageValue(booking, roomNumberAndText, isRoomEmpty);
+            bool isRoomEmpty = UpdateRoomOccupancyValue(booking, roomTextAndNumber, false);
+            UpdateDepartureDateValue(booking, roomTextAndNumber);
+            UpdateGuestNameValue(booking, roomTextAndNumber, isRoomEmpty);
+            UpdateGuestLanguageValue(booking, roomTextAndNumber, isRoomEmpty);
 
             if (Fias.IsInforExtension || Fias.IsOptimaExtension)
             {
-                UpdateGuestVipStatus(booking, roomNumberAndText, isRoomEmpty);
+                UpdateGuestVipStatus(booking, roomTextAndNumber, isRoomEmpty);
             }
         }
 
@@ -297,7 +297,7 @@ namespace BRARETIA.FiasProtocol
 
                     if (grmsFileInfo != null)
                     {
-                        var getFloorForRoom = grmsFileInfo.FloorNumber;
+                        var floorName = grmsFileInfo.FloorNumber;
                         // The naming table maps a PMS room name to a building room name and floor.
                         // From here on the mapped name is used, and it is written back into the
                         // booking so the SQL insert sees it too.
@@ -311,22 +311,22 @@ namespace BRARETIA.FiasProtocol
                             return roomTextAndNumber;
                         }
 
-                        var containerItems = DataAdapter.ContainerItems.Where(x => x.Name == getFloorForRoom).ToList();
+                        var containerItems = DataAdapter.ContainerItems.Where(x => x.Name == floorName).ToList();
                         var folderName = string.Empty;
 
                         // When no container with the floor name exists yet, the floor name is
                         // still passed on so the room is created under a folder of that name.
                         if (containerItems.Count == 0)
                         {
-                            folderName = getFloorForRoom;
+                            folderName = floorName;
                         }
                         else
                         {
-                            var floorFolderExists = DataAdapter.ContainerItems.FirstOrDefault(x => x.Name == getFloorForRoom);
+                            var floorFolder = DataAdapter.ContainerItems.FirstOrDefault(x => x.Name == floorName);
 
-                            if (floorFolderExists != null)
+                            if (floorFolder != null)
                             {
-                                folderName = floorFolderExists.Name;
+                                folderName = floorFolder.Name;
                             }
                         }
 
